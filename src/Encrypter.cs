@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Jalmevo.WELTERIX.Reglament.Crypto.Interface;
 using Base64 = System.Convert;
-using SignInfo = Jalmevo.WELTERIX.Reglament.Crypto.Interface.SignInfo;
+using SignInfo = Jalmevo.WELTERIX.Reglament.Crypto.SignInfo;
 
 namespace Jalmevo.WELTERIX.Reglament.Crypto
 {
@@ -125,7 +125,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
                 Encryptor.CertCheckChainFlag = _certCheckChainFlag;
                 // This is null when GetPublicKeysArray threw before returning. The array is a
                 // separate COM object and is released here rather than left to the GC.
-                if(publicKeys != null)
+                if(publicKeys != null && Marshal.IsComObject(publicKeys))
                     Marshal.ReleaseComObject(publicKeys);
             }
         }
@@ -400,11 +400,11 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             {
                 // Each COM object is released only if it was obtained. A throw from
                 // GetPublicKeysArray leaves both null.
-                if (publicKeys != null)
+                if (publicKeys != null && Marshal.IsComObject(publicKeys))
                 {
                     Marshal.ReleaseComObject(publicKeys);
                 }
-                if(checkSgnInfo != null)
+                if(checkSgnInfo != null && Marshal.IsComObject(checkSgnInfo))
                 {
                     Marshal.ReleaseComObject(checkSgnInfo);
                 }
@@ -520,7 +520,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             }
             finally
             {
-                if(checkSgnInfo != null)
+                if(checkSgnInfo != null && Marshal.IsComObject(checkSgnInfo))
                     Marshal.ReleaseComObject(checkSgnInfo);
             }
         }
@@ -536,7 +536,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             }
             finally
             {
-                if (checkSgnInfo != null)
+                if (checkSgnInfo != null && Marshal.IsComObject(checkSgnInfo))
                     Marshal.ReleaseComObject(checkSgnInfo);
             }
         }
@@ -552,7 +552,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             }
             finally
             {
-                if (checkSgnInfo != null)
+                if (checkSgnInfo != null && Marshal.IsComObject(checkSgnInfo))
                     Marshal.ReleaseComObject(checkSgnInfo);
             }
         }
@@ -818,7 +818,8 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
                 // released object from a live one.
                 if (_encryptor != null)
                 {
-                    Marshal.ReleaseComObject(_encryptor);
+                    if (Marshal.IsComObject(_encryptor))
+                        Marshal.ReleaseComObject(_encryptor);
                     _encryptor = null;
                 }
             }
