@@ -226,7 +226,7 @@ namespace TISystemsWELTERIXCryptoAXLib
                     item.SgnValid = certificate != null && signed.CheckSignature(certificate, true);
                     if (!item.SgnValid)
                     {
-                        item.ErrMsg = (item.ErrMsg + " The XML signature does not verify.").Trim();
+                        AddError(item, "The XML signature does not verify.");
                     }
                     result.Items.Add(item);
                 }
@@ -333,12 +333,12 @@ namespace TISystemsWELTERIXCryptoAXLib
                 }
                 catch (CryptographicException e)
                 {
-                    item.ErrMsg = (item.ErrMsg + " " + e.Message).Trim();
+                    AddError(item, e.Message);
                 }
                 if (allowed != null && allowed.Count > 0 && !allowed.Contains(item.SgnCertThumb, StringComparer.OrdinalIgnoreCase))
                 {
                     item.SgnValid = false;
-                    item.ErrMsg = (item.ErrMsg + " The signer's certificate is not among the given ones.").Trim();
+                    AddError(item, "The signer's certificate is not among the given ones.");
                 }
                 result.Items.Add(item);
             }
@@ -389,7 +389,7 @@ namespace TISystemsWELTERIXCryptoAXLib
             {
                 root = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
             }
-            return new Certificate
+            var info = new Certificate
             {
                 Cn = Rdn(subject, "2.5.4.3"),
                 SerialNumber = certificate.SerialNumber,
@@ -409,13 +409,19 @@ namespace TISystemsWELTERIXCryptoAXLib
                 OGRN = Rdn(subject, "1.2.643.100.1"),
                 SNILS = Rdn(subject, "1.2.643.100.3"),
                 RNS_FSS = Rdn(subject, "1.2.643.3.141.1.1"),
-                IsFL63Cert = Rdn(subject, "1.2.643.100.1").Length > 0 || Rdn(subject, "1.2.643.100.3").Length > 0,
                 EKU = String.Join("; ", certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>()
                     .SelectMany(e => e.EnhancedKeyUsages.Cast<Oid>()).Select(o => o.Value)),
                 NotBefore = certificate.NotBefore,
                 NotAfter = certificate.NotAfter,
                 PublicKeyBodyInBase64 = Convert.ToBase64String(certificate.RawData)
             };
+            info.IsFL63Cert = info.OGRN.Length > 0 || info.SNILS.Length > 0;
+            return info;
+        }
+
+        private static void AddError(SgnInfo item, string message)
+        {
+            item.ErrMsg = (item.ErrMsg + " " + message).Trim();
         }
 
         private static string Rdn(X500DistinguishedName name, string oid)
