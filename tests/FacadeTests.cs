@@ -120,7 +120,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto.Tests
             {
                 Assert.Equal("Test Signer", certificate.Cn);
                 Assert.Equal("ООО \"\"Ромашка\"\", филиал", certificate.O);
-                Assert.Equal("Директор 'Ромашки'", certificate.Title);
+                Assert.Equal("Директор \"Ромашки\"", certificate.Title);
                 Assert.Equal(("007700000000", "1027700000000", "12345678901"), (certificate.Inn, certificate.Ogrn, certificate.Snils));
                 Assert.Equal("Welterix Test Root", certificate.Issuer);
                 Assert.Equal("1.3.6.1.5.5.7.3.4; ", certificate.Eku);

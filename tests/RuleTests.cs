@@ -22,7 +22,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto.Tests
             Assert.Equal("Test Signer", CertificateUtil.ExtractCommonNameFromSubject(subject));
             Assert.Equal("ООО \"\"Ромашка\"\", филиал", CertificateUtil.ExtractOrganizatonNameFromSubject(subject));
             Assert.Equal("Директор \"\"Ромашки\"\"", CertificateUtil.ExtractPositionFromSubject(subject, false));
-            Assert.Equal("Директор 'Ромашки'", CertificateUtil.ExtractPositionFromSubject(subject, true));
+            Assert.Equal("Директор \"Ромашки\"", CertificateUtil.ExtractPositionFromSubject(subject, true));
             Assert.Equal("007700000000", CertificateUtil.ExtractInnFromSubject(subject));
             Assert.Equal("7701", CertificateUtil.ExtractInnFromSubject("CN=x, ИНН=7701"));
             Assert.Equal("7702", CertificateUtil.ExtractInnFromSubject("CN=x + OID.1.2.643.3.131.1.1=7702"));

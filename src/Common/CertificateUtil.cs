@@ -35,12 +35,12 @@ namespace Jalmevo.Common.Utils
         }
 
         /// <summary>
-        /// Должность (T). При replaceQuotes удвоенные кавычки внутри значения заменяются одинарными.
+        /// Должность (T). При replaceQuotes удвоенные кавычки внутри значения заменяются одной кавычкой.
         /// </summary>
         public static string ExtractPositionFromSubject(string subject, bool replaceQuotes)
         {
             var position = Extract(subject, "T");
-            return replaceQuotes ? position.Replace("\"\"", "'") : position;
+            return replaceQuotes ? position.Replace("\"\"", "\"") : position;
         }
 
         public static string ExtractSurNameFromSubject(string subject)
