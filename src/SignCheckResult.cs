@@ -85,17 +85,17 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
 
         public bool IsSignOk
         {
-            get { return _list.All(s => s.IsSignOk); }
+            get { return _list.Count > 0 && _list.All(s => s.IsSignOk); }
         }
 
         public bool IsSignValid
         {
-            get { return _list.All(s => s.IsSignValid); }
+            get { return _list.Count > 0 && _list.All(s => s.IsSignValid); }
         }
 
         public bool IsCertificateValid
         {
-            get { return _list.All(a => a.IsCertificateValid); }
+            get { return _list.Count > 0 && _list.All(a => a.IsCertificateValid); }
         }
 
         public static implicit operator bool(SignCheckResult result)

@@ -41,6 +41,9 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto.Tests
             var badCertificate = new SignInfo { IsSignValid = true, IsCertificateValid = false };
 
             Assert.True(new SignCheckResult(new[] { ok, ok }));
+            var unsigned = new SignCheckResult(new ISignInfo[0]);
+            Assert.False(unsigned);
+            Assert.False(unsigned.IsSignValid || unsigned.IsCertificateValid);
             var withBadSign = new SignCheckResult(new[] { ok, badSign });
             Assert.False(withBadSign);
             Assert.False(withBadSign.IsSignValid);
