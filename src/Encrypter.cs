@@ -312,6 +312,8 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         public byte[] EncryptSoap(byte[] docBuffer, IEnumerable<X509Certificate2> certificates, IEnumerable<X509Certificate2> senderCertificates)
         {
             Invariant();
+            TISystemsWELTERIXCryptoAXLib.PublicKeysArray publicKeys = null;
+            TISystemsWELTERIXCryptoAXLib.PublicKeysArray senderKeys = null;
             try
             {
                 // As in EncryptDocument, chain checking is off only for this call and is restored
@@ -319,13 +321,20 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
                 Encryptor.CertCheckChainFlag = false;
                 // Both key arrays are built before the call. Null certificate lists produce empty
                 // arrays, not null arguments.
+                publicKeys = GetPublicKeysArray(certificates);
+                senderKeys = GetPublicKeysArray(senderCertificates);
                 return Base64.FromBase64String(Encryptor.EncryptSOAP(Base64.ToBase64String(docBuffer),
-                                               GetPublicKeysArray(certificates),
-                                               GetPublicKeysArray(senderCertificates)));
+                                               publicKeys,
+                                               senderKeys));
             }
             finally
             {
                 Encryptor.CertCheckChainFlag = _certCheckChainFlag;
+                // Both arrays are released as in EncryptDocument.
+                if (publicKeys != null && Marshal.IsComObject(publicKeys))
+                    Marshal.ReleaseComObject(publicKeys);
+                if (senderKeys != null && Marshal.IsComObject(senderKeys))
+                    Marshal.ReleaseComObject(senderKeys);
             }
         }
 
@@ -340,17 +349,25 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         public byte[] EncryptSoapEln20(byte[] docBuffer, IEnumerable<X509Certificate2> certificates,IEnumerable<X509Certificate2> senderCertificates)
         {
             Invariant();
+            TISystemsWELTERIXCryptoAXLib.PublicKeysArray publicKeys = null;
+            TISystemsWELTERIXCryptoAXLib.PublicKeysArray senderKeys = null;
             try
             {
-                // Same flag handling as EncryptSoap. Only the COM entry point differs.
+                // Same flag handling and release as EncryptSoap. Only the COM entry point differs.
                 Encryptor.CertCheckChainFlag = false;
+                publicKeys = GetPublicKeysArray(certificates);
+                senderKeys = GetPublicKeysArray(senderCertificates);
                 return Base64.FromBase64String(Encryptor.EncryptSOAPEln20(Base64.ToBase64String(docBuffer),
-                                                          GetPublicKeysArray(certificates),
-                                                          GetPublicKeysArray(senderCertificates)));
+                                                          publicKeys,
+                                                          senderKeys));
             }
             finally
             {
                 Encryptor.CertCheckChainFlag = _certCheckChainFlag;
+                if (publicKeys != null && Marshal.IsComObject(publicKeys))
+                    Marshal.ReleaseComObject(publicKeys);
+                if (senderKeys != null && Marshal.IsComObject(senderKeys))
+                    Marshal.ReleaseComObject(senderKeys);
             }
         }
         
@@ -486,9 +503,18 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             // lazy getter.
             var sig = Base64.ToBase64String(signature);
             TISystemsWELTERIXCryptoAXLib.Certificates certificates = Encryptor.MrGetCertsInfoFromSign(sig);
-            // Both the string and the byte form of the signature are needed later. The caller
-            // passes the one it has, and CreateCertsResult derives the other.
-            return CreateCertsResult(certificates, null, signature);
+            try
+            {
+                // Both the string and the byte form of the signature are needed later. The caller
+                // passes the one it has, and CreateCertsResult derives the other.
+                return CreateCertsResult(certificates, null, signature);
+            }
+            finally
+            {
+                // The result is copied into managed objects, so the collection is released here.
+                if (certificates != null && Marshal.IsComObject(certificates))
+                    Marshal.ReleaseComObject(certificates);
+            }
         }
 
         /// <summary>
@@ -499,7 +525,15 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         public IEnumerable<ICryptoSignCertificate> GetCertsInfoFromSign(string signature)
         {
             TISystemsWELTERIXCryptoAXLib.Certificates certificates = Encryptor.MrGetCertsInfoFromSign(signature);
-            return CreateCertsResult(certificates, signature, null);
+            try
+            {
+                return CreateCertsResult(certificates, signature, null);
+            }
+            finally
+            {
+                if (certificates != null && Marshal.IsComObject(certificates))
+                    Marshal.ReleaseComObject(certificates);
+            }
         }
 
         /// <summary>

@@ -39,10 +39,9 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         {
             var sc = new SignedCms(new ContentInfo(image), true);
 
-            sc.Decode(signature);
-
             try
             {
+                sc.Decode(signature);
                 sc.CheckSignature(true);
                 return true;
             }

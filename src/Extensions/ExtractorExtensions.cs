@@ -14,7 +14,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto.Extensions
         {
             foreach (var sign in sgnCheckResult)
                     {
-                        var certificate = new X509Certificate2(Convert.FromBase64String(sign.PublicKeyBodyInBase64));
+                        using var certificate = new X509Certificate2(Convert.FromBase64String(sign.PublicKeyBodyInBase64));
 
                         var signCert = new CryptoSignCertificate
                             {
