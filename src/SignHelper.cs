@@ -19,7 +19,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
 
                         try
                         {
-                            return (DateTime?)time.SigningTime.ToLocalTime();
+                            return time.SigningTime.ToLocalTime();
                         }
                         catch (CryptographicException)
                         { 
