@@ -11,13 +11,12 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
             // order regardless of the server culture.
             var culture = CultureInfo.GetCultureInfo("ru-RU");
             dateTime = null;
-            DateTime code;
-            var result = DateTime.TryParse(stringToParse, culture,DateTimeStyles.None, out code);
-            if(result)
+            DateTime parsed;
+            if(DateTime.TryParse(stringToParse, culture,DateTimeStyles.None, out parsed))
             {
                 // The parsed value is stamped as Local without any conversion. Null, empty or
                 // unparsable input returns false and leaves dateTime null.
-                dateTime = DateTime.SpecifyKind(code, DateTimeKind.Local);
+                dateTime = DateTime.SpecifyKind(parsed, DateTimeKind.Local);
                 return true;
             }
             return false;
