@@ -56,10 +56,10 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         /// </summary>
         public IEnumerable<ICryptoSignCertificate> GetCertsInfoFromSign(byte[] signature)
         {
-            var ms = new SignedCms();
-            ms.Decode(signature);
+            var cms = new SignedCms();
+            cms.Decode(signature);
 
-            return CreateSignCertsResult(ms);
+            return CreateSignCertsResult(cms);
         }
 
         public IEnumerable<ICryptoSignCertificate> GetCertsInfoFromSign(string signature)
