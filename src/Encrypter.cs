@@ -501,8 +501,7 @@ namespace Jalmevo.WELTERIX.Reglament.Crypto
         {
             // This path does not call Invariant, so it only reaches the COM object through the
             // lazy getter.
-            var sig = Base64.ToBase64String(signature);
-            TISystemsWELTERIXCryptoAXLib.Certificates certificates = Encryptor.MrGetCertsInfoFromSign(sig);
+            TISystemsWELTERIXCryptoAXLib.Certificates certificates = Encryptor.MrGetCertsInfoFromSign(Base64.ToBase64String(signature));
             try
             {
                 // Both the string and the byte form of the signature are needed later. The caller
